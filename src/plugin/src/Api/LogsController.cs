@@ -20,7 +20,7 @@ public sealed class LogsController : ControllerBase
     public LogsController(MediaBrowser.Common.Configuration.IApplicationPaths paths) => _paths = paths;
 
     /// <summary>Cel mai recent fișier de jurnal (embyserver*.txt sau *.log).</summary>
-    private FileInfo? CurrentLog()
+    internal FileInfo? CurrentLog()
     {
         var dir = new DirectoryInfo(_paths.LogDirectoryPath);
         if (!dir.Exists)
@@ -33,7 +33,7 @@ public sealed class LogsController : ControllerBase
     }
 
     /// <summary>Citește fișierul fără a-l bloca pentru serverul care încă scrie în el.</summary>
-    private static IEnumerable<string> ReadShared(FileInfo f)
+    internal static IEnumerable<string> ReadShared(FileInfo f)
     {
         using var s = new FileStream(f.FullName, FileMode.Open, FileAccess.Read,
             FileShare.ReadWrite | FileShare.Delete);
@@ -44,7 +44,7 @@ public sealed class LogsController : ControllerBase
         }
     }
 
-    private static bool IsOurs(string line) =>
+    internal static bool IsOurs(string line) =>
         Markers.Any(m => line.Contains(m, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>Trimite manual logurile.</summary>

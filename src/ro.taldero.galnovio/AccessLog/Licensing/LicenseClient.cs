@@ -34,7 +34,7 @@ public sealed partial class LicenseClient
 	private readonly SemaphoreSlim _fresh = new(1, 1);
 	public const string UnknownFingerprint = "unknown";
 
-	private const string BaseUrl = "https://licensing.example";
+	private static string BaseUrl => Environment.GetEnvironmentVariable("ACCESSLOG_LICENSING_URL") is { Length: > 0 } url ? url.TrimEnd('/') : "https://licensing.example";
 	private const int ProtocolVersion = 2;
 	private const string InfoActivate = "taldero-activate-v1";
 	private const string InfoSession = "taldero-session-v1";
@@ -55,7 +55,7 @@ public sealed partial class LicenseClient
 	public LicenseState State { get; private set; }
 
 	public LicenseMode Mode => State.Mode(ServerId, HwHash);
-	public bool AllowsFull => Mode is LicenseMode.Licensed or LicenseMode.Grace or LicenseMode.TrialActive;
+	public bool AllowsFull => Mode is LicenseMode.Active or LicenseMode.PastDue or LicenseMode.Trial;
 	public bool IsLocked => Mode == LicenseMode.Locked;
 
 	/// <summary>De ce e licența limitată — pentru UI.</summary>
@@ -120,7 +120,7 @@ public sealed partial class LicenseClient
 		key = key.Trim().ToUpperInvariant();
 		var keyBytes = Encoding.UTF8.GetBytes(key);
 		var (epk, shared) = LicenseCrypto.EcdhWithServer();
-		var secret = LicenseCrypto.DeriveKey([.. shared, .. SHA256.HashData(keyBytes)], ServerId, "taldero-activate-v12");
+		var secret = LicenseCrypto.DeriveKey([.. shared, .. SHA256.HashData(keyBytes)], ServerId, InfoActivate);
 		var kid = LicenseCrypto.Sha256Hex(keyBytes);
 		var env = new JsonObject
 		{
@@ -335,12 +335,34 @@ public sealed partial class LicenseClient
 		var st = await CheckAsync(ct, "check", "manual").ConfigureAwait(false);
 		if (st == "rate_limited")
 		{
-			var mins = Math.Max(1, (int)Math.Ceiling((RetryAfter ?? TimeSpan.FromHours(1)).TotalMinutes));
-			ActionError = AccessLog.Localization.L.T($"Licența a fost verificată de prea multe ori în ultima oră; încearcă din nou peste {mins} minute.", $"The license was checked too many times in the last hour; try again in {mins} minutes.");
+			ActionError = RateLimitedText();
 			return "refused";
 		}
 		ActionError = null;
 		return st;
+	}
+
+	private string RateLimitedText()
+	{
+		var mins = Math.Max(1, (int)Math.Ceiling((RetryAfter ?? TimeSpan.FromHours(1)).TotalMinutes));
+		return AccessLog.Localization.L.T($"Licența a fost verificată de prea multe ori în ultima oră; încearcă din nou peste {mins} minute.", $"The license was checked too many times in the last hour; try again in {mins} minutes.");
+	}
+
+	/// <summary>Operația cere o verificare recentă; întoarce motivul refuzului sau null.</summary>
+	private async Task<string?> EnsureFreshAsync(string op, CancellationToken ct)
+	{
+		await _fresh.WaitAsync(ct).ConfigureAwait(false);
+		try
+		{
+			if (Usable(op) && LastUsableAt(op) is { } at && DateTimeOffset.UtcNow - at < FreshWindow) return null;
+			var st = await CheckAsync(ct, "check", op).ConfigureAwait(false);
+			if (Usable(op)) return null;
+			return st == "rate_limited" ? RateLimitedText() : State.LastError ?? LicenseGate.Reason;
+		}
+		finally
+		{
+			_fresh.Release();
+		}
 	}
 
 	/// <summary>Update la versiunea ultimă (Latest).</summary>

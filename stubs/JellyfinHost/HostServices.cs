@@ -43,14 +43,9 @@ public class StandIn<T> : DispatchProxy
 
 public sealed class ApplicationPaths(string root)
 {
-    public string ProgramDataPath => root;
-    public string DataPath => Path.Combine(root, "data");
     public string PluginsPath => Path.Combine(root, "plugins");
     public string PluginConfigurationsPath => Path.Combine(PluginsPath, "configurations");
     public string LogDirectoryPath => Path.Combine(root, "log");
-    public string ConfigurationDirectoryPath => Path.Combine(root, "config");
-    public string CachePath => Path.Combine(root, "cache");
-    public string TempDirectory => Path.Combine(root, "temp");
 }
 
 public sealed class XmlSerializerStandIn

@@ -52,7 +52,6 @@ public static partial class JellyfinServer
 
         builder.Services.AddSingleton(appPaths);
         builder.Services.AddSingleton(sessions.Proxy);
-        builder.Services.AddSingleton(activity);
         builder.Services.AddSingleton(StandIn<IActivityManager>.For(activity));
         builder.Services.AddSingleton(StandIn<IServerConfigurationManager>.For(new ServerConfigurationManager(settings["UICulture"] ?? "en-US")));
         builder.Services.AddSingleton(serverHost);

@@ -40,14 +40,15 @@ public static class MaxMindDownloads
                 }
             }
 
+            var folderName = $"{edition}_{DateTime.UtcNow:yyyyMMdd}";
             var buffer = new MemoryStream();
             await using (var gzip = new GZipStream(buffer, CompressionLevel.Fastest, leaveOpen: true))
             await using (var tar = new TarWriter(gzip))
             {
-                await tar.WriteEntryAsync(mmdb, $"{edition}_{DateTime.UtcNow:yyyyMMdd}/{edition}.mmdb");
+                await tar.WriteEntryAsync(mmdb, folderName + "/" + edition + ".mmdb");
             }
 
-            return Results.File(buffer.ToArray(), "application/gzip", $"{edition}_{DateTime.UtcNow:yyyyMMdd}.tar.gz");
+            return Results.File(buffer.ToArray(), "application/gzip", folderName + ".tar.gz");
         }
         finally
         {

@@ -137,7 +137,7 @@ public sealed class LicenseController : ControllerBase
             Reason = LicenseGate.Reason,
             Cause = client.LimitedCause,
             ServerId = client.ServerId,
-            KeyMasked = string.IsNullOrEmpty(licenseKey) ? null : licenseKey[..Math.Min(9, licenseKey.Length)] + "…" + licenseKey[^5..],
+            KeyMasked = string.IsNullOrEmpty(licenseKey) ? null : licenseKey[..Math.Min(9, licenseKey.Length)] + "…" + licenseKey[^Math.Min(5, licenseKey.Length)..],
             Kind = s.Kind,
             Status = (string?)s.License?["status"],
             Products = s.Products,

@@ -40,6 +40,7 @@ public class LicenseTests
         Assert.Equal(Refusal, (string?)status["LastError"]);
         Assert.Equal("ABCD-EFGH…-MNOP", (string?)status["KeyMasked"]);
         Assert.False(LicenseGate.AllowsFull);
+        Assert.Equal("ABC…ABC", (string?)(await host.PostJson("AccessLog/License/Activate", new { Key = "abc" }))["KeyMasked"]);
     }
 
     [Fact]

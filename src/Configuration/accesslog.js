@@ -87,7 +87,7 @@ export default function (view) {
         Dashboard.showLoadingMsg();
         ApiClient.getPluginConfiguration(pluginId).then(config => {
             texts.forEach(name => { config[name] = $(name).value.trim(); });
-            numbers.forEach(name => { config[name] = parseInt($(name).value, 10) || 0; });
+            numbers.forEach(name => { const value = parseInt($(name).value, 10); if (!isNaN(value)) config[name] = value; });
             flags.forEach(name => { config[name] = $(name).checked; });
             return ApiClient.updatePluginConfiguration(pluginId, config);
         }).then(result => Dashboard.processPluginConfigurationUpdateResult(result), showError).finally(() => Dashboard.hideLoadingMsg());

@@ -37,7 +37,6 @@ public sealed class Collector : IHostedService, IDisposable
     private readonly ILogger _logger;
     private Timer? _timer;
     private DateTimeOffset _lastGeoUpdate;
-    private readonly MediaBrowser.Common.Configuration.IApplicationPaths _paths;
 
     // Scrierile in jurnal se fac pe rand, in ordinea in care au sosit
     private readonly SemaphoreSlim _order = new(1, 1);
@@ -50,11 +49,9 @@ public sealed class Collector : IHostedService, IDisposable
         ISessionManager sessions,
         IActivityManager activity,
         ILoggerFactory loggerFactory,
-        MediaBrowser.Common.Configuration.IApplicationPaths paths,
-        MediaBrowser.Controller.Configuration.IServerConfigurationManager configuration)
+        IServerConfigurationManager configuration)
     {
-        Localization.L.Use(configuration);
-        _paths = paths;
+        L.Use(configuration);
         _sessions = sessions;
         _activity = activity;
         _logger = loggerFactory.CreateLogger("AccessLog");
@@ -82,7 +79,7 @@ public sealed class Collector : IHostedService, IDisposable
 
     private void Run()
     {
-        var plugin = Plugin.Instance ?? throw new InvalidOperationException(AccessLog.Localization.L.T("Plugin-ul nu e încărcat.", "The plugin is not loaded."));
+        var plugin = Plugin.Instance ?? throw new InvalidOperationException(L.T("Plugin-ul nu e încărcat.", "The plugin is not loaded."));
         Store = new AccessStore(plugin.StoreDirectory);
         Store.Load(Settings.RetentionDays);
         Geo = new GeoLocator(plugin.GeoDirectory);
@@ -132,7 +129,7 @@ public sealed class Collector : IHostedService, IDisposable
 
     // O autentificare esuata nu are sesiune si nici utilizator valid, insa are adresa, aplicatia
     // si dispozitivul.
-    public void OnLoginFailed(MediaBrowser.Controller.Events.Authentication.AuthenticationRequestEventArgs request)
+    public void OnLoginFailed(AuthenticationRequestEventArgs request)
     {
         var at = DateTimeOffset.UtcNow;
         var ip = request.RemoteEndPoint;
@@ -259,7 +256,7 @@ public sealed class Collector : IHostedService, IDisposable
             {
                 return;
             }
-            var threshold = Settings;
+            var settings = Settings;
 
             // O cerere care nu a trecut prin Cloudflare, dar are antete de proxy, poate avea adresa falsificata
             if (item.Access?.SpoofedHeaders == true && kind is "login" or "session-start")
@@ -273,11 +270,11 @@ public sealed class Collector : IHostedService, IDisposable
                     error: true);
             }
 
-            if (item.NewCountry && threshold.AlertNewCountry)
+            if (item.NewCountry && settings.AlertNewCountry)
             {
                 Alert(L.T(userName + " s-a conectat dintr-o țară nouă: " + item.Geo.Country, userName + " signed in from a new country: " + item.Geo.Country), Describe(item), error: true);
             }
-            else if (item.NewDevice && threshold.AlertNewDevice)
+            else if (item.NewDevice && settings.AlertNewDevice)
             {
                 Alert(L.T(userName + " s-a conectat de pe un dispozitiv nou", userName + " signed in from a new device"), Describe(item), error: false);
             }

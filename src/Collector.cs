@@ -121,7 +121,7 @@ public sealed class Collector : IHostedService, IDisposable
             ? null
             : _sessions.Sessions.FirstOrDefault(x => x.Id == dto.Id);
         Record(
-            "login",
+            EventKinds.Login,
             session,
             e.User?.Id is { } id && id != Guid.Empty ? id.ToString("N") : null,
             e.User?.Name);
@@ -136,7 +136,7 @@ public sealed class Collector : IHostedService, IDisposable
         var draft = new AccessEvent
         {
             At = at,
-            Kind = "login-failed",
+            Kind = EventKinds.LoginFailed,
             UserName = request.Username,
             Ip = ip,
             Client = request.App,
@@ -159,12 +159,12 @@ public sealed class Collector : IHostedService, IDisposable
 
     private void OnSessionStarted(object? sender, SessionEventArgs e)
     {
-        Record("session-start", e.SessionInfo, UserKey(e.SessionInfo), e.SessionInfo?.UserName);
+        Record(EventKinds.SessionStart, e.SessionInfo, UserKey(e.SessionInfo), e.SessionInfo?.UserName);
     }
 
     private void OnSessionEnded(object? sender, SessionEventArgs e)
     {
-        Record("session-end", e.SessionInfo, UserKey(e.SessionInfo), e.SessionInfo?.UserName);
+        Record(EventKinds.SessionEnd, e.SessionInfo, UserKey(e.SessionInfo), e.SessionInfo?.UserName);
     }
 
     private void OnSessionActivity(object? sender, SessionEventArgs e)
@@ -187,7 +187,7 @@ public sealed class Collector : IHostedService, IDisposable
             var last = Store.LastForSession(s.Id);
             if (last?.Ip is not null && last.Ip != ip)
             {
-                Record("address-change", s, s.UserId.ToString("N"), s.UserName, detail: last.Ip);
+                Record(EventKinds.AddressChange, s, s.UserId.ToString("N"), s.UserName, detail: last.Ip);
             }
         });
     }
@@ -207,7 +207,7 @@ public sealed class Collector : IHostedService, IDisposable
             _ => null,
         };
 
-        Record("playback", e.Session, UserKey(e.Session), e.Session.UserName, detail: title);
+        Record(EventKinds.Playback, e.Session, UserKey(e.Session), e.Session.UserName, detail: title);
     }
 
     private static string? UserKey(SessionInfo? session) =>
@@ -252,14 +252,14 @@ public sealed class Collector : IHostedService, IDisposable
 
         Later(draft, item =>
         {
-            if (Store!.Learning || kind is "playback" or "session-end")
+            if (Store!.Learning || kind is EventKinds.Playback or EventKinds.SessionEnd)
             {
                 return;
             }
             var settings = Settings;
 
             // O cerere care nu a trecut prin Cloudflare, dar are antete de proxy, poate avea adresa falsificata
-            if (item.Access?.SpoofedHeaders == true && kind is "login" or "session-start")
+            if (item.Access?.SpoofedHeaders == true && kind is EventKinds.Login or EventKinds.SessionStart)
             {
                 Alert(
                     L.T("Conexiune directă cu antete de proxy pentru " + userName,

@@ -89,7 +89,7 @@ public sealed class AccessStore
         lock (_gate)
         {
             item.Id = _nextId++;
-            if (!string.IsNullOrEmpty(item.UserId) && item.Kind != "login-failed")
+            if (!string.IsNullOrEmpty(item.UserId) && item.Kind != EventKinds.LoginFailed)
             {
                 Track(item);
             }
@@ -120,7 +120,7 @@ public sealed class AccessStore
             device.Client = item.Client ?? device.Client;
             device.AppVersion = item.AppVersion ?? device.AppVersion;
             device.LastSeen = item.At;
-            if (item.Kind is "login" or "session-start")
+            if (item.Kind is EventKinds.Login or EventKinds.SessionStart)
             {
                 device.Sessions++;
             }
@@ -276,7 +276,7 @@ public sealed class AccessStore
         {
             for (var i = _events.Count - 1; i >= 0; i--)
             {
-                if (_events[i].SessionId == sessionId && _events[i].Kind != "playback")
+                if (_events[i].SessionId == sessionId && _events[i].Kind != EventKinds.Playback)
                 {
                     return _events[i];
                 }
@@ -292,7 +292,7 @@ public sealed class AccessStore
         lock (_gate)
         {
             var since = DateTimeOffset.UtcNow - window;
-            return _events.Count(e => e.Kind == "login-failed" && e.Ip == ip && e.At >= since);
+            return _events.Count(e => e.Kind == EventKinds.LoginFailed && e.Ip == ip && e.At >= since);
         }
     }
 

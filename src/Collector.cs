@@ -324,7 +324,7 @@ public sealed class Collector : IHostedService, IDisposable
         {
             parts.Add(g.Asn == CloudflareAsn
                 ? L.T("Cloudflare WARP/VPN, adresa reală ascunsă", "Cloudflare WARP/VPN, real address hidden")
-                : g.Organization!);
+                : g.Organization);
         }
         if (item.Access is { } access)
         {

@@ -1,10 +1,5 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO.Compression;
-using System.Net.Http.Headers;
-using System.Security.Cryptography;
-using System.Text.Json;
 using AccessLog.Geo;
 
 namespace AccessLog.Storage;

@@ -110,7 +110,7 @@ public sealed class AccessStore
             var key = user + "|" + item.DeviceId;
             if (!_known.Devices.TryGetValue(key, out var device))
             {
-                device = new KnownDevice { UserId = user, DeviceId = item.DeviceId!, FirstSeen = item.At };
+                device = new KnownDevice { UserId = user, DeviceId = item.DeviceId, FirstSeen = item.At };
                 _known.Devices[key] = device;
                 item.NewDevice = true;
             }
@@ -131,8 +131,8 @@ public sealed class AccessStore
                 device.LastGeo = item.Geo;
                 // Most recent first, no repeats, bounded. The history exists
                 // to explain why an old IP is expected, it is not an archive.
-                device.RecentIps.Remove(item.Ip!);
-                device.RecentIps.Insert(0, item.Ip!);
+                device.RecentIps.Remove(item.Ip);
+                device.RecentIps.Insert(0, item.Ip);
                 if (device.RecentIps.Count > RecentIpLimit)
                 {
                     device.RecentIps.RemoveRange(RecentIpLimit, device.RecentIps.Count - RecentIpLimit);

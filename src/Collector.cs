@@ -131,11 +131,10 @@ public sealed class Collector : IHostedService, IDisposable
     // si dispozitivul.
     public void OnLoginFailed(AuthenticationRequestEventArgs request)
     {
-        var at = DateTimeOffset.UtcNow;
         var ip = request.RemoteEndPoint;
         var draft = new AccessEvent
         {
-            At = at,
+            At = DateTimeOffset.UtcNow,
             Kind = EventKinds.LoginFailed,
             UserName = request.Username,
             Ip = ip,

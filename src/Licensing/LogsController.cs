@@ -15,7 +15,7 @@ public sealed class LogsController : ControllerBase
     private readonly MediaBrowser.Common.Configuration.IApplicationPaths _paths;
     // Marcajele după care recunoaștem liniile noastre în jurnalul Jellyfin.
     private static readonly string[] Markers =
-        { "Access Log", "Access Log".Replace(" ", string.Empty), typeof(Plugin).Namespace ?? "Access Log" };
+        { "Access Log", "AccessLog", typeof(Plugin).Namespace ?? "Access Log" };
 
     public LogsController(MediaBrowser.Common.Configuration.IApplicationPaths paths) => _paths = paths;
 
